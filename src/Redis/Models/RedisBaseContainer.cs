@@ -1,0 +1,54 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using Weltetor.Wildcat.Domain.Abstractions.Dtos;
+using Autofac;
+using Newtonsoft.Json;
+
+namespace Wildcat.Cache.Redis.Models
+{
+    public abstract class RedisBaseContainer
+    {
+        public string Version { get; set; }
+        public string Type { get; set; }
+    }
+
+    public abstract class RedisCollection
+    {
+        /// <summary>
+        /// Null becomes an empty string, dates use the round-trip "o" format, and DTOs are written
+        /// as JSON.
+        /// </summary>
+        protected string ToRedisString(object obj)
+        {
+            if (obj is null)
+            {
+                return string.Empty;
+            }
+
+            if (obj is string str)
+            {
+                return str ?? string.Empty;
+            }
+
+            if (obj is DateTime)
+            {
+                return ((DateTime)obj).ToString("o");
+            }
+            if (obj is IDto)
+            {
+                return JsonConvert.SerializeObject(obj);
+            }
+            // This only matches objects whose runtime generic definition is IEnumerable<> itself;
+            // List<T> and arrays of DTOs fall through to ToString.
+            if (obj.GetType().GenericTypeArguments.Length > 0
+                    && typeof(IEnumerable<>) == obj.GetType().GetGenericTypeDefinition()
+                    && obj.GetType().GetGenericArguments()[0].IsAssignableTo<IDto>())
+            {
+                return JsonConvert.SerializeObject(obj);
+            }
+
+            return obj.ToString();
+        }
+    }
+}

@@ -1,0 +1,158 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Threading;
+using System.Threading.Tasks;
+using Newtonsoft.Json;
+using StackExchange.Redis;
+using Wildcat.Cache.Redis.Services;
+
+namespace Wildcat.Cache.Redis;
+
+using Weltetor.Wildcat.Domain.Abstractions.CacheDatabase;
+using Weltetor.Wildcat.Domain.Abstractions.Databases.Redis;
+using Weltetor.Wildcat.Domain.Abstractions.Services.Cache;
+using Weltetor.Wildcat.Domain.Abstractions.Services.Cache.CacheDatabase;
+using global::Autofac;
+using global::Autofac.Features.AttributeFilters;
+
+public static class RedisExtensions
+{
+    public static ContainerBuilder AddRedisCache(this ContainerBuilder builder, bool enableMediatRRequestCaching = false)
+    {
+        builder.RegisterType<RedisCacheDatabase>().As<ICacheDatabase>().InstancePerLifetimeScope().WithAttributeFiltering();
+
+        builder.RegisterType<RedisConnectionFactory>().Keyed<IRedisConnectionFactory>(RedisConnectionType.Cache).SingleInstance();
+
+        builder.RegisterType<RedisCacheKeyService>().As<ICacheKeyService>().InstancePerLifetimeScope();
+        builder.RegisterCacheServices(enableMediatRRequestCaching);
+        return builder;
+    }
+
+    public static async IAsyncEnumerable<string> GetAllKeys(this IDatabase db, string pattern, [System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken cancellationToken = default)
+    {
+        long cursor = 0;
+        do
+        {
+            RedisResult[] items;
+            try
+            {
+                // SCAN walks the keyspace in batches, up to about 1000 keys per call, so it does
+                // not block the server the way KEYS does. A key may come back more than once
+                // across batches, so callers can see duplicates.
+                var redisResult = await db.ExecuteAsync("SCAN", cursor.ToString(), "MATCH", pattern, "COUNT", "1000");
+                items = (RedisResult[])redisResult;
+            }
+            catch (Exception e)
+            {
+                // With no token, any error propagates. With a token, connection and timeout errors
+                // retry the same cursor until the token is cancelled.
+                if (cancellationToken == default)
+                {
+                    throw;
+                }
+                cancellationToken.ThrowIfCancellationRequested();
+                if (e is RedisConnectionException or TimeoutException)
+                {
+                    continue;
+                }
+                throw;
+            }
+
+            // A returned cursor of 0 ends the iteration, so an empty match still makes one round
+            // trip.
+            cursor = long.Parse((string)items[0]);
+            var resultLines = (RedisResult[])items[1];
+            foreach (RedisResult result in resultLines)
+            {
+                yield return (string)result;
+            }
+        }
+        while (cursor != 0);
+    }
+
+    /// <summary>
+    /// Stops at the first matching key, so at most the first batches are scanned.
+    /// </summary>
+    public static async Task<bool> Any(this IDatabase db, string pattern, CancellationToken cancellationToken)
+    {
+        await foreach (var _ in db.GetAllKeys(pattern).WithCancellation(cancellationToken))
+        {
+            return true;
+        }
+
+        return false;
+    }
+
+    /// <summary>
+    /// Keys that SCAN repeats are counted again, so the count can be higher than the number of
+    /// distinct keys.
+    /// </summary>
+    public static async Task<long> GetCountByPatternAsync(this IDatabase db, string pattern, CancellationToken cancellationToken)
+    {
+        long count = 0;
+        await foreach (var _ in db.GetAllKeys(pattern).WithCancellation(cancellationToken))
+        {
+            count++;
+        }
+
+        return count;
+    }
+
+    public static async Task ExpireByPatternAsync(this IDatabase db, string pattern, CancellationToken cancellationToken)
+    {
+        await foreach (var key in db.GetAllKeys(pattern).WithCancellation(cancellationToken))
+        {
+            // A zero expiry deletes the key. Fire-and-forget means failures are not reported and
+            // the call does not wait for the server.
+            await db.KeyExpireAsync(key, TimeSpan.Zero, CommandFlags.FireAndForget);
+        }
+    }
+
+    public static async Task<long> DeleteByPatternAsync(this IDatabase db, string pattern, CancellationToken cancellationToken)
+    {
+        var keys = new List<RedisKey>();
+        await foreach (var key in db.GetAllKeys(pattern).WithCancellation(cancellationToken))
+        {
+            keys.Add(key);
+        }
+        // With FireAndForget the returned count is the client's default, not the number of keys
+        // the server deleted.
+        return await db.KeyDeleteAsync(keys.ToArray(), CommandFlags.FireAndForget);
+    }
+
+    public static async Task<int> DeleteByPrefixAsync(this IDatabase db, string prefix, CancellationToken cancellationToken)
+    {
+        // The placeholder key keeps DEL valid when KEYS matches nothing, since DEL needs at least
+        // one argument. KEYS runs in one blocking pass over the keyspace.
+        const string scriptText =
+            @"return redis.call('del', 'DEFAULT_DUMMY_KEY', unpack(redis.call('keys', ARGV[1])));";
+
+        // A reply that cannot be parsed leaves the result at 0.
+        _ = int.TryParse((await db.ScriptEvaluateAsync(scriptText, null, new RedisValue[] { prefix + "*" }))?.ToString(), out var result);
+
+        return result;
+    }
+
+    public static async Task<TimeSpan?> GetExpireTimeAsync(this IDatabase db, string key)
+    {
+        var dt = await db.KeyExpireTimeAsync(key);
+        if (dt is null)
+        {
+            return null;
+        }
+
+        // Remaining time from now; null when the key has no expiry or does not exist.
+        return dt.Value - DateTime.UtcNow;
+    }
+
+    public static async Task<string> ListDeleteByIndexAsync(this IDatabase db, string key, int index)
+    {
+        var script = @"
+                local element = redis.call(""LINDEX"", ARGV[1], tonumber(ARGV[2]));
+                redis.call(""LREM"", ARGV[1], 1, element);
+                return element;";
+        return (await db.ScriptEvaluateAsync(script, null, new RedisValue[] { key, index.ToString() }))?.ToString() ?? string.Empty;
+    }
+}
