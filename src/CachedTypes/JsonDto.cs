@@ -29,6 +29,11 @@ public partial class JsonDto : ICacheableDto
     }
 
     /// <summary>
+    /// The JSON object that holds the DTO's properties; never null.
+    /// </summary>
+    public JObject Data { get; }
+
+    /// <summary>
     /// Gets the collection of available property keys in this dynamic DTO
     /// </summary>
     [JsonIgnore]

@@ -1,3 +1,4 @@
+using Weltetor.Wildcat.Domain.Abstractions.ConfigurationOptions;
 using Microsoft.Extensions.Options;
 using StackExchange.Redis;
 
@@ -20,12 +21,5 @@ namespace Wildcat.Cache.Redis
         }
 
         public ConfigurationOptions Configuration { get; }
-    }
-
-    public class RedisConnectionOptions
-    {
-        public string? Address { get; set; }
-        public bool UseSSL { get; set; }
-        public string? Password { get; set; }
     }
 }

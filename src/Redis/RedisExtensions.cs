@@ -10,7 +10,6 @@ using Wildcat.Cache.Redis.Services;
 
 namespace Wildcat.Cache.Redis;
 
-using Weltetor.Wildcat.Domain.Abstractions.CacheDatabase;
 using Weltetor.Wildcat.Domain.Abstractions.Databases.Redis;
 using Weltetor.Wildcat.Domain.Abstractions.Services.Cache;
 using Weltetor.Wildcat.Domain.Abstractions.Services.Cache.CacheDatabase;

@@ -1,3 +1,5 @@
+using Weltetor.Wildcat.Domain.Abstractions.Services;
+
 namespace Wildcat.Cache.Services;
 
 /// <summary>
@@ -5,7 +7,17 @@ namespace Wildcat.Cache.Services;
 /// </summary>
 public interface ICacheMatrixService {
     /// <summary>
-    /// Maps each key to the types cached under it.
+    /// Maps an attached entity type to the primary entity types whose cached types carry a master key.
     /// </summary>
-    Dictionary<string, Type[]> CacheMatrix { get; }
+    IReadOnlyDictionary<Type, HashSet<Type>> MasterCacheMatrix { get; }
+
+    /// <summary>
+    /// Maps a primary entity type to the types cached for it.
+    /// </summary>
+    IReadOnlyDictionary<Type, HashSet<Type>> CacheMatrix { get; }
+
+    /// <summary>
+    /// Maps an entity type to the key fetchers that name its cache keys.
+    /// </summary>
+    IReadOnlyDictionary<Type, ICacheKeyFetcher[]> KeyFetcherMatrix { get; }
 }

@@ -31,6 +31,13 @@ public partial class RedisEndpointCacheEntry : ICacheableDto
         Data = JToken.FromObject(data);
     }
     
+    public static Version RedisEndpointCacheVersion { get; }
+
+    /// <summary>
+    /// The cached object as a JSON tree.
+    /// </summary>
+    public JToken Data { get; }
+
     public Version GetDtoVersion()
     {
         return RedisEndpointCacheVersion;

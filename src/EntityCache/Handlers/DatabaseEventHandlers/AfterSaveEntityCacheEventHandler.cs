@@ -9,6 +9,7 @@ using Weltetor.Wildcat.Domain.Abstractions.Services;
 using Weltetor.Wildcat.Domain.Abstractions.Services.Cache;
 using Weltetor.Wildcat.Domain.Abstractions.Services.Cache.CacheDatabase;
 using Serilog;
+using Wildcat.Cache.Services;
 
 namespace Wildcat.Cache.EntityCache.Handlers.DatabaseEventHandlers;
 

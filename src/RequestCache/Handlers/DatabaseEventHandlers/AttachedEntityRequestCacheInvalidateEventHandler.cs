@@ -2,6 +2,7 @@ using Weltetor.Wildcat.Domain.Abstractions.Events.DatabaseEvents;
 using Weltetor.Wildcat.Domain.Abstractions.Services.Cache;
 using Weltetor.Wildcat.Domain.Abstractions.Services.Cache.CacheDatabase;
 using Serilog;
+using Wildcat.Cache.Services;
 using static Wildcat.Cache.Constants;
 
 namespace Wildcat.Cache.RequestCache.Handlers.DatabaseEventHandlers;
