@@ -63,7 +63,8 @@ public static class Extensions
         // Entity cache event handlers
         builder.RegisterAssemblyTypes(typeof(AfterSaveMasterCacheEventHandler).GetTypeInfo().Assembly)
             .AssignableTo<IAfterSaveChangesEvent>()
-            .Where(type => type != typeof(AttachedEntityRequestCacheInvalidateEventHandler));
+            .Where(type => type != typeof(AttachedEntityRequestCacheInvalidateEventHandler))
+            .As<IAfterSaveChangesEvent>().AsSelf();
 
         // KeyFetchers
         var keyFetcherClasses = AppDomain.CurrentDomain.GetAssemblies()
