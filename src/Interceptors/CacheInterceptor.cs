@@ -240,7 +240,7 @@ public class CacheInterceptor : IInterceptor
         var proceed = invocation.CaptureProceedInfo();
         var key = await _cacheKeyService.GenerateKeyAsync(cacheAttribute.Key, invocation.Arguments,
             cacheAttribute.CachedType, cancellationToken);
-        var dbAttr = TypeExtensions.GetDatabaseAttributeByType(cacheAttribute.CachedType,
+        var dbAttr = TypeExtensions.GetDatabaseAttributeByType(typeof(TCached),
             DatabaseType.Redis);
         // The list is opened with its time-to-live up front because the same handle is used both
         // for reading and for refilling on a miss.
@@ -258,7 +258,7 @@ public class CacheInterceptor : IInterceptor
             }
             else
             {
-                output = searchResult.Select(ci => (TOutput)Activator.CreateInstance(cacheAttribute.OutputType, ci)).ToList();
+                output = searchResult.Select(ci => (TOutput)Activator.CreateInstance(typeof(TOutput), ci)).ToList();
                 output.ForEach(oi => _changeTracker.Track(oi));
             }
             
@@ -275,7 +275,7 @@ public class CacheInterceptor : IInterceptor
         // The list is converted to DTOs only when it is non-empty and every item is dtoable.
         // Otherwise, it is cast as it stands, and the cast gives null if the element types differ.
         var cachedOutput = returnValue.Count > 0 && returnValue.All(oi => oi is IDtoable<TDto>)
-            ? returnValue.Select(oi => (ICacheableDto)((IDtoable<TDto>)oi).CreateDto()).ToList() as List<TCached>
+            ? returnValue.Select(oi => (TCached)(ICacheableDto)((IDtoable<TDto>)oi).CreateDto()).ToList()
             : returnValue as List<TCached>;
 
         // Set method results in cache
@@ -407,7 +407,7 @@ public class CacheInterceptor : IInterceptor
             }
             else
             {
-                output = searchResult.Select(ci => (TOutput)Activator.CreateInstance(hashSetCacheAttribute.OutputType, ci)).ToList();
+                output = searchResult.Select(ci => (TOutput)Activator.CreateInstance(typeof(TOutput), ci)).ToList();
                 output.ForEach(oi => _changeTracker.Track(oi));
             }
             
@@ -420,7 +420,7 @@ public class CacheInterceptor : IInterceptor
         List<TOutput> returnValue = await (dynamic)invocation.ReturnValue;
 
         var cachedOutput = returnValue.Count > 0 && returnValue.All(oi => oi is IDtoable<TDto>)
-            ? returnValue.Select(oi => (ICacheableDto)((IDtoable<TDto>)oi).CreateDto()).ToList() as List<TCached>
+            ? returnValue.Select(oi => (TCached)(ICacheableDto)((IDtoable<TDto>)oi).CreateDto()).ToList()
             : returnValue as List<TCached>;
 
         // Unlike the plain list path, the list is written as one hash-set field, replacing any

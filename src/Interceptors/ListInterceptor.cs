@@ -101,7 +101,7 @@ public class ListInterceptor : BaseInterceptor, IInterceptor
             if (outputItem is IEntity)
             {
                 // Each cached record is passed to a constructor of OutputType taking that record.
-                outputItems = cachedItems.Select(ci => (TOutput)(Activator.CreateInstance(cacheAttribute.OutputType, ci)))
+                outputItems = cachedItems.Select(ci => (TOutput)(Activator.CreateInstance(typeof(TOutput), ci)))
                     .ToList();
                 
                 // Entities built from cached records are tracked so that later calls can be
@@ -183,7 +183,7 @@ public class ListInterceptor : BaseInterceptor, IInterceptor
         return await ((Task<List<TOutput>?>) invocation.ReturnValue);
     }
 
-    private async Task AddEntitiesToCache<TDto>(List<IDtoable<TDto>> dtoableItems, string cacheKey, 
+    private async Task AddEntitiesToCache<TDto>(IEnumerable<IDtoable<TDto>> dtoableItems, string cacheKey, 
         CacheableMethodAttribute cacheAttribute, DatabaseModelPropertiesAttribute databaseModelProperties, CancellationToken cancellationToken) 
         where TDto : Dto<TDto>, ICacheableDto
     {
