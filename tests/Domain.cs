@@ -138,3 +138,17 @@ public class OrderRepository(ChangeTracker changeTracker) : Repository(changeTra
     [CacheableMethod(false, "name:{0}", typeof(string), typeof(string), typeof(Order))]
     public Task<string> GetNameAsync(int id) => Task.FromResult(Hit("ann"));
 }
+
+[DatabaseModelProperties(DatabaseType.Cache, CollectionName = "products", MasterKey = "Products")]
+public class ProductDto : Dto<ProductDto>, ICacheableDto
+{
+    public int Id { get; set; }
+
+    public Version GetDtoVersion() => GetType().GetHighestDatabaseVersion();
+    public override ProductDto CopyOf() => new() { Id = Id };
+
+    protected override IEnumerable<object> GetEqualityComponents()
+    {
+        yield return Id;
+    }
+}
