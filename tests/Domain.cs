@@ -105,7 +105,9 @@ public class OrderRepository(ChangeTracker changeTracker) : Repository(changeTra
     public Task<OrderDto?> GetOrderDtoFieldAsync(int id) =>
         Task.FromResult(Hit<OrderDto?>(new OrderDto { Id = id, Customer = "ann" }));
 
-    [CacheableMethod(false, "order-dtos-of:{0}", typeof(List<OrderDto>), typeof(List<OrderDto>), typeof(Order))]
+    // Supplier is attached here, but no cached type of Order has a master key to rotate.
+    [CacheableMethod(false, "order-dtos-of:{0}", typeof(List<OrderDto>), typeof(List<OrderDto>), typeof(Order),
+        typeof(Supplier))]
     public Task<List<OrderDto>?> GetOrderDtosAsync(string customer) =>
         Task.FromResult(Hit<List<OrderDto>?>(OrdersOf(customer).Select(o => o.CreateDto()).ToList()));
 
