@@ -54,11 +54,25 @@ public class OrderKeyFetcher : ICacheKeyFetcher
 }
 
 /// <summary>
-/// Counts the calls that reach it; with useLocal it answers only from the change tracker.
+/// Counts the calls that reach it; with useLocal it answers only from the change tracker, after a
+/// real await as a data layer's lookup does.
 /// </summary>
 public abstract class Repository(ChangeTracker changeTracker)
 {
+    private int _lookups;
+
     public Dictionary<string, int> Calls { get; } = [];
+
+    /// <summary>
+    /// A proxy that re-enters itself instead of reaching the repository looks without end: stop it.
+    /// </summary>
+    protected async Task<T> LocalAsync<T>(Func<T> lookup)
+    {
+        if (++_lookups > 50)
+            throw new InvalidOperationException("The change tracker was asked again and again.");
+        await Task.Delay(10);
+        return lookup();
+    }
 
     protected T Hit<T>(T result, [CallerMemberName] string method = "")
     {
@@ -95,7 +109,7 @@ public class OrderRepository(ChangeTracker changeTracker) : Repository(changeTra
     // Ids from 100 on have no order.
     [CacheableMethod(false, "order:{0}", typeof(OrderDto), typeof(Order), typeof(Order))]
     public Task<Order?> GetOrderAsync(int id, bool useLocal = false) =>
-        Task.FromResult(useLocal ? Local(id) : Hit(id < 100 ? new Order(id, "ann") : null));
+        useLocal ? LocalAsync(() => Local(id)) : Task.FromResult(Hit(id < 100 ? new Order(id, "ann") : null));
 
     [CacheableMethod(false, "order:{0}", typeof(OrderDto), typeof(OrderDto), typeof(Order))]
     public Task<OrderDto?> GetOrderDtoAsync(int id) =>
@@ -117,11 +131,11 @@ public class OrderRepository(ChangeTracker changeTracker) : Repository(changeTra
 
     [CacheableMethod(false, "orders-of:{0}", typeof(List<OrderDto>), typeof(List<Order>), typeof(Order))]
     public Task<List<Order>?> GetOrdersAsync(string customer, bool useLocal = false) =>
-        Task.FromResult(useLocal ? Local(customer) : Hit(OrdersOf(customer)));
+        useLocal ? LocalAsync(() => Local(customer)) : Task.FromResult(Hit<List<Order>?>(OrdersOf(customer)));
 
     [CacheableMethod(true, "order-fields-of:{0}", typeof(List<OrderDto>), typeof(List<Order>), typeof(Order))]
     public Task<List<Order>?> GetOrderFieldsAsync(string customer, bool useLocal = false) =>
-        Task.FromResult(useLocal ? Local(customer) : Hit(OrdersOf(customer)));
+        useLocal ? LocalAsync(() => Local(customer)) : Task.FromResult(Hit<List<Order>?>(OrdersOf(customer)));
 
     [CacheableMethod(false, "order:{0}", typeof(OrderDto), typeof(Dictionary<int, OrderDto>), typeof(Order))]
     public Task<Dictionary<int, OrderDto>?> GetOrderDtosByIdAsync(List<int> ids) =>

@@ -52,7 +52,7 @@ public class InterceptorTests
         var repository = new OrderRepository(tracker);
         var orders = container.Proxy<IOrderRepository>(repository);
 
-        for (var i = 0; i < 2; i++)
+        for (var i = 0; i < 3; i++)
         {
             Assert.Equal([1, 2], (await orders.GetOrderDtosAsync("ann"))!.Select(o => o.Id));
             Assert.Equal([1, 2], (await orders.GetOrderDtoFieldsAsync("ann"))!.Select(o => o.Id));
@@ -62,7 +62,7 @@ public class InterceptorTests
 
         Assert.Equal(4, repository.Calls.Count);
         Assert.All(repository.Calls.Values, calls => Assert.Equal(1, calls));
-        // Entities built from the cache are handed to the change tracker.
+        // Entities built from the cache are handed to the change tracker, which answers the third call.
         Assert.Equal(4, tracker.Tracked.Count);
     }
 
@@ -139,7 +139,7 @@ public interface ILegacyOrderRepository
 {
     Task<Order?> GetOrderAsync(int id, bool useLocal = false);
     Task<List<Order>?> GetOrdersAsync(string customer, bool useLocal = false);
-    Task<OrderDto?> GetOrderFieldAsync(int id);
+    Task<Order?> GetOrderFieldAsync(int id, bool useLocal = false);
     Task<List<Order>?> GetOrderFieldsAsync(string customer, bool useLocal = false);
     Task<string> GetNameAsync(int id);
 }
@@ -149,19 +149,19 @@ public class LegacyOrderRepository(ChangeTracker changeTracker) : Repository(cha
 {
     [CacheableMethod(false, "legacy-order:{0}", typeof(OrderDto), typeof(Order), typeof(Order))]
     public Task<Order?> GetOrderAsync(int id, bool useLocal = false) =>
-        Task.FromResult(useLocal ? Local(id) : Hit<Order?>(new Order(id, "ann")));
+        useLocal ? LocalAsync(() => Local(id)) : Task.FromResult(Hit<Order?>(new Order(id, "ann")));
 
     [CacheableMethod(false, "legacy-orders-of:{0}", typeof(List<OrderDto>), typeof(List<Order>), typeof(Order))]
     public Task<List<Order>?> GetOrdersAsync(string customer, bool useLocal = false) =>
-        Task.FromResult(useLocal ? Local(customer) : Hit(OrdersOf(customer)));
+        useLocal ? LocalAsync(() => Local(customer)) : Task.FromResult(Hit<List<Order>?>(OrdersOf(customer)));
 
-    [HashSetCacheMethod("legacy-order-fields:{0}", "order", 5, typeof(OrderDto), typeof(OrderDto))]
-    public Task<OrderDto?> GetOrderFieldAsync(int id) =>
-        Task.FromResult(Hit<OrderDto?>(new OrderDto { Id = id, Customer = "ann" }));
+    [HashSetCacheMethod("legacy-order-fields:{0}", "order", 5, typeof(OrderDto), typeof(Order))]
+    public Task<Order?> GetOrderFieldAsync(int id, bool useLocal = false) =>
+        useLocal ? LocalAsync(() => Local(id)) : Task.FromResult(Hit<Order?>(new Order(id, "ann")));
 
     [HashSetCacheMethod("legacy-order-fields-of:{0}", "orders", 5, typeof(List<OrderDto>), typeof(List<Order>))]
     public Task<List<Order>?> GetOrderFieldsAsync(string customer, bool useLocal = false) =>
-        Task.FromResult(useLocal ? Local(customer) : Hit(OrdersOf(customer)));
+        useLocal ? LocalAsync(() => Local(customer)) : Task.FromResult(Hit<List<Order>?>(OrdersOf(customer)));
 
     public Task<string> GetNameAsync(int id) => Task.FromResult(Hit("ann"));
 }
@@ -181,7 +181,7 @@ public class CacheInterceptorTests
         {
             Assert.Equal(3, (await orders.GetOrderAsync(3))!.Id);
             Assert.Equal(["bob", "bob"], (await orders.GetOrdersAsync("bob"))!.Select(o => o.Customer));
-            Assert.Equal(new OrderDto { Id = 4, Customer = "ann" }, await orders.GetOrderFieldAsync(4));
+            Assert.Equal(4, (await orders.GetOrderFieldAsync(4))!.Id);
             Assert.Equal(["eve", "eve"], (await orders.GetOrderFieldsAsync("eve"))!.Select(o => o.Customer));
             Assert.Equal("ann", await orders.GetNameAsync(1));
         }
@@ -190,6 +190,8 @@ public class CacheInterceptorTests
         repository.Calls.Remove("GetNameAsync");
         Assert.Equal(4, repository.Calls.Count);
         Assert.All(repository.Calls.Values, calls => Assert.Equal(1, calls));
-        Assert.Equal(5, tracker.Tracked.Count);
+        Assert.Equal(6, tracker.Tracked.Count);
+        // A list is kept under its element type's collection, where entity invalidation looks.
+        Assert.True(await Caller.Redis.KeyExistsAsync(container.RootKey() + "orders:legacy-orders-of:bob"));
     }
 }

@@ -152,6 +152,10 @@ public class CacheInterceptor : IInterceptor
         where TOutput : class
         where TDto : Dto<TDto>, ICacheableDto
     {
+        // The proceed info must be captured before the first await. After that, the invocation can
+        // no longer proceed on its own.
+        var proceed = invocation.CaptureProceedInfo();
+
         // If output type is an entity attempt to get from change tracker
         if (outputItem is IEntity)
         {
@@ -163,9 +167,6 @@ public class CacheInterceptor : IInterceptor
             }
         }
 
-        // The proceed info must be captured before the first await. After that, the invocation can
-        // no longer proceed on its own.
-        var proceed = invocation.CaptureProceedInfo();
         var key = await _cacheKeyService.GenerateKeyAsync(cacheAttribute.Key, invocation.Arguments,
             cacheAttribute.CachedType, cancellationToken);
         var searchResult = await _cacheDatabase.GetDtoAsync<TCached>(key, cachedItem.GetDtoVersion(DatabaseType.Redis),
@@ -225,6 +226,7 @@ public class CacheInterceptor : IInterceptor
         where TDto : Dto<TDto>, ICacheableDto
     {
         List<TOutput>? output = null;
+        var proceed = invocation.CaptureProceedInfo();
         
         // If output type is an entity attempt to get from change tracker
         if (outputItem is IEntity)
@@ -237,9 +239,8 @@ public class CacheInterceptor : IInterceptor
             }
         }
 
-        var proceed = invocation.CaptureProceedInfo();
         var key = await _cacheKeyService.GenerateKeyAsync(cacheAttribute.Key, invocation.Arguments,
-            cacheAttribute.CachedType, cancellationToken);
+            typeof(TCached), cancellationToken);
         var dbAttr = TypeExtensions.GetDatabaseAttributeByType(typeof(TCached),
             DatabaseType.Redis);
         // The list is opened with its time-to-live up front because the same handle is used both
@@ -295,6 +296,8 @@ public class CacheInterceptor : IInterceptor
         where TOutput : class
         where TDto : Dto<TDto>, ICacheableDto
     {
+        var proceed = invocation.CaptureProceedInfo();
+
         // If output type is an entity attempt to get from change tracker
         if (outputItem is IEntity)
         {
@@ -305,8 +308,6 @@ public class CacheInterceptor : IInterceptor
                 return changeTrackerResult;
             }
         }
-
-        var proceed = invocation.CaptureProceedInfo();
 
         var key = await _cacheKeyService.GenerateKeyAsync(hashSetCacheAttribute.HashsetKey, invocation.Arguments,
             hashSetCacheAttribute.CachedType, cancellationToken);
@@ -374,6 +375,7 @@ public class CacheInterceptor : IInterceptor
         where TDto : Dto<TDto>, ICacheableDto
     {
         List<TOutput>? output = null;
+        var proceed = invocation.CaptureProceedInfo();
         // If output type is an entity attempt to get from change tracker
         if (outputItem is IEntity)
         {
@@ -386,8 +388,6 @@ public class CacheInterceptor : IInterceptor
                 return output;
             }
         }
-
-        var proceed = invocation.CaptureProceedInfo();
 
         // The key is built from the element type here, not from CachedType as in the single-item
         // hash-set path.

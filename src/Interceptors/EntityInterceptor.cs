@@ -84,6 +84,10 @@ public class EntityInterceptor : BaseInterceptor, IInterceptor
         var databaseModelPropertiesAttribute = cacheAttribute.CachedType
             .GetDatabaseAttributeByType(DatabaseType.Redis);
 
+        // The proceed info must be captured before the first await; after it, Proceed would
+        // re-enter this interceptor instead of reaching the repository.
+        var info = invocation.CaptureProceedInfo();
+
         // Ensure to retrieve from ChangeTracker if the output is IEntity 
         if (type.GetInterfaces().Contains(typeof(IEntity)))
         {
@@ -100,8 +104,6 @@ public class EntityInterceptor : BaseInterceptor, IInterceptor
         }
 
         // 1) Prepare data for get possible data from the Cache, based on the CacheAttribute
-        var info = invocation.CaptureProceedInfo();
-
         var key = await _cacheKeyService.GenerateKeyAsync(cacheAttribute.Key, invocation.Arguments, typeof(TCached), cancellationToken);
 
         // 2) Try to get the Entity from the Cache

@@ -73,8 +73,11 @@ public class ListInterceptor : BaseInterceptor, IInterceptor
         where TCached : ICacheableDto
         where TOutput : class
     {
-        // The change tracker is only consulted when OutputType implements IEntity.
-        if (cacheAttribute.OutputType.GetInterfaces().Contains(typeof(IEntity)))
+        // Capture the proceed information before any async operations
+        var proceed = invocation.CaptureProceedInfo();
+
+        // The change tracker is only consulted for a list of entities.
+        if (outputItem is IEntity)
         {
             //First try to get from tracker
             if (await GetListFromChangeTracker<TOutput>(invocation) is {} trackedItems)
@@ -83,9 +86,6 @@ public class ListInterceptor : BaseInterceptor, IInterceptor
                 return trackedItems;
             }
         }
-        
-        // Capture the proceed information before any async operations
-        var proceed = invocation.CaptureProceedInfo();
         
         // The key is built from the method arguments and the cached type, so different arguments
         // get separate entries.
