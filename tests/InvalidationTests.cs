@@ -25,6 +25,7 @@ public interface IProductRepository
 {
     Task<ProductDto?> GetProductAsync(int id);
     Task<SupplierDto?> GetSupplierAsync(int id);
+    Task<OrderDto?> GetProductOrderAsync(int id);
 }
 
 // Products and suppliers are attached to each other: the master key walk meets a cycle.
@@ -35,6 +36,10 @@ public class ProductRepository(ChangeTracker changeTracker) : Repository(changeT
 
     [CacheableMethod(false, "supplier:{0}", typeof(SupplierDto), typeof(SupplierDto), typeof(Supplier), typeof(Product))]
     public Task<SupplierDto?> GetSupplierAsync(int id) => Task.FromResult(Hit<SupplierDto?>(new SupplierDto()));
+
+    // Another cached type of Product, with no master key: a save of a supplier passes over it.
+    [CacheableMethod(false, "product-order:{0}", typeof(OrderDto), typeof(OrderDto), typeof(Product))]
+    public Task<OrderDto?> GetProductOrderAsync(int id) => Task.FromResult(Hit<OrderDto?>(new OrderDto { Id = id }));
 }
 
 public class InvalidationTests

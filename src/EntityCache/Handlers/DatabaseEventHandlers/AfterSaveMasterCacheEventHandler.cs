@@ -75,7 +75,8 @@ public class AfterSaveMasterCacheEventHandler(
                     // walk still continues through those that are not.
                     if (cacheMatrixService.CacheMatrix.TryGetValue(masterEntity, out var types))
                     {
-                        result.UnionWith(types.Select(i => i.GetDatabaseAttributeByType(DatabaseType.Entity).MasterKey));
+                        result.UnionWith(types.Select(i => i.GetDatabaseAttributeByType(DatabaseType.Entity).MasterKey)
+                            .Where(masterKey => !string.IsNullOrEmpty(masterKey))!);
                     }
                     result.UnionWith(GetLinkedEntityKeys(masterEntity, visitedEntities));
                 }
