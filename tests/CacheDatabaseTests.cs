@@ -1,4 +1,5 @@
 using Autofac;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using StackExchange.Redis;
 using Weltetor.Wildcat.Domain.Abstractions.Services;
@@ -176,6 +177,36 @@ public class CacheDatabaseTests
     }
 
     [Fact]
+    public async Task Containers_WorkAtTheIndexGiven_AndKeepDtoListsLargeCountsAndNamesAsGiven()
+    {
+        using var container = Caller.Build();
+        var cache = (RedisCacheDatabase)container.Resolve<ICacheDatabase>();
+
+        var dtos = await cache.DtoListAsync<OrderDto>("dtos");
+        await dtos.AddAsync([Dto(31), Dto(32), Dto(31)]);
+        Assert.Null(await dtos.DeleteAsync(5));
+        Assert.Equal(31, (await dtos.DeleteAsync(2)).Id);
+        Assert.Equal([31, 32], (await dtos.GetAllAsync()).Select(o => o.Id));
+
+        var herbs = await cache.ListAsync("herbs");
+        foreach (var herb in new[] { "mint", "sage", "mint" })
+            herbs.Add(herb);
+        herbs.RemoveAt(2);
+        herbs.Insert(1, "dill");
+        Assert.Equal(["mint", "dill", "sage"], herbs);
+
+        var hash = await cache.HashSetAsync("hash");
+        await hash.SetAsync("orders", new List<OrderDto> { Dto(1) }, true);
+        Assert.Equal(Dto(1), JsonConvert.DeserializeObject<List<OrderDto>>((await hash.GetAsync("orders"))!)!.Single());
+        new CachedInteger(hash, "views").Value = 3_000_000_000;
+        Assert.Equal(3_000_000_000, new CachedInteger(hash, "views").Value);
+
+        var json = new JsonDto(JObject.Parse("""{ "Species": "cat" }"""));
+        json["species"] = "dog";
+        Assert.Equal(("dog", 1), ((string?)json["Species"], json.Keys.Count()));
+    }
+
+    [Fact]
     public async Task Deletes_CountWhatTheyRemove_UnderTheirOwnRootOnly()
     {
         using var container = Caller.Build();
@@ -206,7 +237,7 @@ public class CacheDatabaseTests
         Assert.False(await db.Any(prefix + "none*", default));
 
         await db.ExpireByPatternAsync(prefix + "[01]", default);
-        await db.DeleteByPatternAsync(prefix + "[23]", default);
+        Assert.Equal(2, await db.DeleteByPatternAsync(prefix + "[23]", default));
         Assert.Equal([prefix + "4"], await db.GetAllKeys(prefix + "*").ToListAsync());
     }
 

@@ -11,6 +11,8 @@ namespace Wildcat.Cache.Tests;
 // The caller's part: entities, their DTOs, repositories and key fetchers.
 
 [DatabaseModelProperties(DatabaseType.Cache, Version = "2.0", CollectionName = "orders", TimeToLiveSeconds = 300)]
+// Entries are stored under the Redis version, which readers compare, not the lower Cassandra one.
+[DatabaseModelProperties(DatabaseType.Cassandra)]
 public class OrderDto : Dto<OrderDto>, ICacheableDto
 {
     public int Id { get; set; }

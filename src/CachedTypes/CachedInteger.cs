@@ -23,9 +23,7 @@ public class CachedInteger
 
     public long Value
     {
-        // The value is parsed as an int, so a stored count outside the int range throws here even
-        // though the property is long.
-        get => int.Parse(_cacheSet.GetAsync(_key).GetAwaiter().GetResult());
+        get => long.Parse(_cacheSet.GetAsync(_key).GetAwaiter().GetResult());
         set => _cacheSet.SetAsync(_key, value, true).GetAwaiter().GetResult();
     }
 

@@ -64,12 +64,8 @@ public partial class JsonDto : ICacheableDto
         }
         set
         {
-            // Removal here matches case exactly, so setting "name" beside a stored "Name" keeps
-            // both properties.
-            if (Data.ContainsKey(key))
-            {
-                Data.Remove(key);
-            }
+            // Removal ignores case as lookup does, so setting "name" replaces a stored "Name".
+            Data.Property(key, StringComparison.OrdinalIgnoreCase)?.Remove();
 
             // Assigning null only removes the key, which is how properties are deleted.
             if (value != null)

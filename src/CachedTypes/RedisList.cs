@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using Weltetor.Wildcat.Domain.Abstractions.Services.Cache.CacheDatabase;
 using StackExchange.Redis;
+using Wildcat.Cache.Redis;
 
 namespace Wildcat.Cache.CachedTypes;
 
@@ -101,7 +102,7 @@ public class RedisList : IList<string>, ICacheObject
 
     public void Insert(int index, string item)
     {
-        _database.ListInsertBefore(_key, index, item);
+        _database.ListInsertBefore(_key, this[index], item);
         if (_ttl.HasValue)
             _database.KeyExpire(_key, _ttl);
     }
@@ -115,9 +116,8 @@ public class RedisList : IList<string>, ICacheObject
 
     public void RemoveAt(int index)
     {
-        // Removes by value, so with duplicates the first matching element goes, which may precede
-        // the given index.
-        Remove(this[index]);
+        // Removes the element at the index itself, even where an equal element precedes it.
+        _database.ListDeleteByIndexAsync(_key, index).GetAwaiter().GetResult();
         if (_ttl.HasValue)
             _database.KeyExpire(_key, _ttl);
     }

@@ -116,9 +116,8 @@ public static class RedisExtensions
         {
             keys.Add(key);
         }
-        // With FireAndForget the returned count is the client's default, not the number of keys
-        // the server deleted.
-        return await db.KeyDeleteAsync(keys.ToArray(), CommandFlags.FireAndForget);
+        // The count is the number of keys the server deleted.
+        return await db.KeyDeleteAsync(keys.ToArray());
     }
 
     public static async Task<int> DeleteByPrefixAsync(this IDatabase db, string prefix, CancellationToken cancellationToken)
@@ -150,8 +149,10 @@ public static class RedisExtensions
     {
         var script = @"
                 local element = redis.call(""LINDEX"", ARGV[1], tonumber(ARGV[2]));
-                redis.call(""LREM"", ARGV[1], 1, element);
+                if not element then return end;
+                redis.call(""LSET"", ARGV[1], tonumber(ARGV[2]), ARGV[3]);
+                redis.call(""LREM"", ARGV[1], 1, ARGV[3]);
                 return element;";
-        return (await db.ScriptEvaluateAsync(script, null, new RedisValue[] { key, index.ToString() }))?.ToString() ?? string.Empty;
+        return (await db.ScriptEvaluateAsync(script, null, new RedisValue[] { key, index.ToString(), "deleted:" + Guid.NewGuid() }))?.ToString() ?? string.Empty;
     }
 }

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using Weltetor.Wildcat.Domain.Abstractions.Dtos;
-using Autofac;
 using Newtonsoft.Json;
 
 namespace Wildcat.Cache.Redis.Models
@@ -39,11 +38,8 @@ namespace Wildcat.Cache.Redis.Models
             {
                 return JsonConvert.SerializeObject(obj);
             }
-            // This only matches objects whose runtime generic definition is IEnumerable<> itself;
-            // List<T> and arrays of DTOs fall through to ToString.
-            if (obj.GetType().GenericTypeArguments.Length > 0
-                    && typeof(IEnumerable<>) == obj.GetType().GetGenericTypeDefinition()
-                    && obj.GetType().GetGenericArguments()[0].IsAssignableTo<IDto>())
+            // Lists and arrays of DTOs are written as JSON too.
+            if (obj is IEnumerable<IDto>)
             {
                 return JsonConvert.SerializeObject(obj);
             }

@@ -10,9 +10,9 @@ namespace Wildcat.Cache.Redis.Models
 
         public RedisDtoContainer(T dto)
         {
-            // Version is taken from the Cassandra schema version; a null dto or a null version
-            // falls back to "0.0".
-            Version = dto?.GetDtoVersion(DatabaseType.Cassandra)?.ToString() ?? "0.0";
+            // Version is taken from the Redis schema version that readers compare; a null dto or a
+            // null version falls back to "0.0".
+            Version = dto?.GetDtoVersion(DatabaseType.Redis)?.ToString() ?? "0.0";
             Data = dto;
             Type = dto?.GetType()?.Name ?? string.Empty;
         }
