@@ -102,6 +102,7 @@ public interface IOrderRepository
     Task<List<Order>?> GetOrdersAsync(string customer, bool useLocal = false);
     Task<List<Order>?> GetOrderFieldsAsync(string customer, bool useLocal = false);
     Task<Dictionary<int, OrderDto>?> GetOrderDtosByIdAsync(List<int> ids);
+    Task<Dictionary<string, Order>?> GetOrdersByCustomerAsync(List<string> customers);
     Task<Order?> GetOrderWithoutCacheableDtoAsync(int id, bool useLocal = false);
     Task<ArchivedOrderDto?> GetArchivedOrderAsync(int id);
 }
@@ -142,6 +143,10 @@ public class OrderRepository(ChangeTracker changeTracker) : Repository(changeTra
     [CacheableMethod(false, "order:{0}", typeof(OrderDto), typeof(Dictionary<int, OrderDto>), typeof(Order))]
     public Task<Dictionary<int, OrderDto>?> GetOrderDtosByIdAsync(List<int> ids) =>
         Task.FromResult(Hit<Dictionary<int, OrderDto>?>(ids.ToDictionary(id => id, id => new OrderDto { Id = id })));
+
+    [CacheableMethod(false, "first-order-of:{0}", typeof(OrderDto), typeof(Dictionary<string, Order>), typeof(Order))]
+    public Task<Dictionary<string, Order>?> GetOrdersByCustomerAsync(List<string> customers) =>
+        Task.FromResult(Hit<Dictionary<string, Order>?>(customers.ToDictionary(c => c, c => new Order(1, c))));
 
     // Misconfigured: the cached type is no cacheable DTO.
     [CacheableMethod(false, "raw-order:{0}", typeof(Order), typeof(Order), typeof(Order))]

@@ -83,6 +83,11 @@ public class InterceptorTests
         // The dictionary's entries are the single DTO's entries.
         Assert.Equal(3, (await orders.GetOrderDtoAsync(3))!.Id);
         Assert.False(repository.Calls.ContainsKey("GetOrderDtoAsync"));
+
+        // Keyed by name, holding entities: each entity is cached as its DTO and built again from it.
+        await orders.GetOrdersByCustomerAsync(["ann", "bob"]);
+        Assert.Equal("bob", (await orders.GetOrdersByCustomerAsync(["bob"]))!["bob"].Customer);
+        Assert.Equal(1, repository.Calls["GetOrdersByCustomerAsync"]);
     }
 
     [Fact]

@@ -53,9 +53,10 @@ public class DictionaryInterceptor(
             }
 
             // These instances exist only so the dynamic call below binds InterceptMethod's TKey,
-            // TValue and TCached at runtime; their values are never read. Each type needs a
-            // parameterless constructor, private allowed, or activation throws.
-            dynamic outputKeyItem = Activator.CreateInstance(cacheAttribute.OutputType.GenericTypeArguments[0], true)!;
+            // TValue and TCached at runtime; their values are never read. Each type but a string
+            // key needs a parameterless constructor, private allowed, or activation throws.
+            var keyType = cacheAttribute.OutputType.GenericTypeArguments[0];
+            dynamic outputKeyItem = keyType == typeof(string) ? string.Empty : Activator.CreateInstance(keyType, true)!;
             dynamic outputValueItem = Activator.CreateInstance(cacheAttribute.OutputType.GenericTypeArguments[1], true)!;
             dynamic cachedItem = Activator.CreateInstance(cacheAttribute.CachedType, true)!;
 
@@ -145,9 +146,12 @@ public class DictionaryInterceptor(
                     .GenerateKeyAsync(cacheAttribute.Key, [outputItem.Key, invocation.Arguments[1..]], typeof(TCached), cancellationToken);
             }
 
-            // The returned value is cast to ICacheableDto, so TValue must implement it or this
-            // throws InvalidCastException.
-            await AddToCache((ICacheableDto)outputItem.Value, cacheKey, cacheAttribute, databaseModelProperties, cancellationToken);
+            // A value of another type than the cached one is cached as the DTO it creates, so TValue
+            // must then implement IDtoable<TCached>.
+            var itemToCache = typeof(TCached) == typeof(TValue)
+                ? (ICacheableDto)outputItem.Value
+                : ((IDtoable<TCached>)outputItem.Value).CreateDto();
+            await AddToCache(itemToCache, cacheKey, cacheAttribute, databaseModelProperties, cancellationToken);
         }
 
         LogTimer(invocation, SourceType.Database);
