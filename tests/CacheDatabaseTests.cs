@@ -219,6 +219,11 @@ public class CacheDatabaseTests
         Assert.Equal(2, await cache.DeleteByKeys(["a", "b", "absent"], lazy: false));
         Assert.Equal(1, await cache.DeleteByKeys(["c", "absent"], lazy: true));
         Assert.Equal(2, await cache.DeleteByPrefix("p:", false));
+        var batch = Caller.Redis.CreateBatch();
+        var writes = Enumerable.Range(0, 10_000).Select(i => batch.StringSetAsync($"{container.RootKey()}many:{i}", i)).ToList();
+        batch.Execute();
+        await Task.WhenAll(writes);
+        Assert.Equal(10_000, await cache.DeleteByPrefix("many:", false));
 
         Assert.Empty((RedisResult[])(await Caller.Redis.ExecuteAsync("KEYS", container.RootKey() + "*"))!);
         Assert.NotNull(await other.Resolve<ICacheDatabase>().GetDtoAsync<OrderDto>("p:1", OrderVersion));
@@ -239,6 +244,18 @@ public class CacheDatabaseTests
         await db.ExpireByPatternAsync(prefix + "[01]", default);
         Assert.Equal(2, await db.DeleteByPatternAsync(prefix + "[23]", default));
         Assert.Equal([prefix + "4"], await db.GetAllKeys(prefix + "*").ToListAsync());
+
+        // Where no server answers, a scan given a token retries until the token is cancelled.
+        var closed = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        closed.Start();
+        var port = ((System.Net.IPEndPoint)closed.LocalEndpoint).Port;
+        closed.Stop();
+        var options = ConfigurationOptions.Parse($"{Caller.RedisAddress.Split(':')[0]}:{port},abortConnect=false");
+        options.BacklogPolicy = BacklogPolicy.FailFast;
+        using var unreachable = await ConnectionMultiplexer.ConnectAsync(options);
+        using var cancellation = new CancellationTokenSource(TimeSpan.FromMilliseconds(300));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
+            unreachable.GetDatabase().GetCountByPatternAsync(prefix + "*", cancellation.Token));
     }
 
     [Fact]

@@ -32,7 +32,7 @@ public static class RedisExtensions
     public static async IAsyncEnumerable<string> GetAllKeys(this IDatabase db, string pattern, [System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken cancellationToken = default)
     {
         long cursor = 0;
-        do
+        while (true)
         {
             RedisResult[] items;
             try
@@ -67,8 +67,10 @@ public static class RedisExtensions
             {
                 yield return (string)result;
             }
+
+            if (cursor == 0)
+                break;
         }
-        while (cursor != 0);
     }
 
     /// <summary>
@@ -123,9 +125,14 @@ public static class RedisExtensions
     public static async Task<int> DeleteByPrefixAsync(this IDatabase db, string prefix, CancellationToken cancellationToken)
     {
         // The placeholder key keeps DEL valid when KEYS matches nothing, since DEL needs at least
-        // one argument. KEYS runs in one blocking pass over the keyspace.
+        // one argument. KEYS runs in one blocking pass over the keyspace; the keys are deleted in
+        // batches, as unpack can pass only a few thousand values at once.
         const string scriptText =
-            @"return redis.call('del', 'DEFAULT_DUMMY_KEY', unpack(redis.call('keys', ARGV[1])));";
+            @"local keys = redis.call('keys', ARGV[1]); local count = 0;
+              for i = 1, math.max(#keys, 1), 5000 do
+                count = count + redis.call('del', 'DEFAULT_DUMMY_KEY', unpack(keys, i, math.min(i + 4999, #keys)));
+              end;
+              return count;";
 
         // A reply that cannot be parsed leaves the result at 0.
         _ = int.TryParse((await db.ScriptEvaluateAsync(scriptText, null, new RedisValue[] { prefix + "*" }))?.ToString(), out var result);
