@@ -91,8 +91,12 @@ public class VersionableDtoInterceptor : BaseInterceptor, IInterceptor
         // again on the next call.
         if (outputItem == null) return null;
 
-        // Save to cache.
-        await AddToCache((IVersionableDto)outputItem, cacheKey, cacheAttribute, cancellationToken);
+        // Save to cache; an output of another type than the cached one is cached as the DTO it
+        // creates, so that reads find the cached type.
+        var itemToCache = requestedType == cacheAttribute.CachedType
+            ? (IVersionableDto)outputItem
+            : (IVersionableDto)((dynamic)outputItem).CreateDto();
+        await AddToCache(itemToCache, cacheKey, cacheAttribute, cancellationToken);
 
         LogTimer(invocation, SourceType.Database);
         return outputItem;
