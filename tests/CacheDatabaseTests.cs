@@ -250,7 +250,7 @@ public class CacheDatabaseTests
         closed.Start();
         var port = ((System.Net.IPEndPoint)closed.LocalEndpoint).Port;
         closed.Stop();
-        var options = ConfigurationOptions.Parse($"{Caller.RedisAddress.Split(':')[0]}:{port},abortConnect=false");
+        var options = ConfigurationOptions.Parse($"{Caller.RedisAddress.Split(':')[0]}:{port},abortConnect=false,connectTimeout=100");
         options.BacklogPolicy = BacklogPolicy.FailFast;
         using var unreachable = await ConnectionMultiplexer.ConnectAsync(options);
         using var cancellation = new CancellationTokenSource(TimeSpan.FromMilliseconds(300));
