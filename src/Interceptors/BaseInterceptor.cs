@@ -21,10 +21,10 @@ public abstract class BaseInterceptor
 	protected readonly ICacheDatabase CacheDatabase;
 	private readonly ILogger _logger;
 	/// <summary>
-	/// Holds per-interceptor state, so overlapping intercepted calls on one instance share a single
-	/// timer; set in ExecuteWithErrorHandling before LogTimer reads it.
+	/// One timer for each intercepted call, which flows with that call, so overlapping calls on one
+	/// instance keep their own; set in ExecuteWithErrorHandling before LogTimer reads it.
 	/// </summary>
-	private Stopwatch _stopwatch = null!;
+	private readonly AsyncLocal<Stopwatch> _stopwatch = new();
 
 	protected BaseInterceptor(ILogger logger, ICacheDatabase cacheDatabase)
 	{
@@ -41,8 +41,8 @@ public abstract class BaseInterceptor
 		try
 		{
 			// used to log timing
-			_stopwatch = new Stopwatch();
-			_stopwatch.Start();
+			_stopwatch.Value = new Stopwatch();
+			_stopwatch.Value.Start();
 
 			// For async cache paths the returned task is assigned as is, so faults raised after
 			// the first await surface to the caller rather than reaching this catch.
@@ -182,12 +182,12 @@ public abstract class BaseInterceptor
 	{
 		// Assumes ExecuteWithErrorHandling has already created and started the timer; called
 		// before that, the timer is null.
-		_stopwatch.Stop();
+		_stopwatch.Value!.Stop();
 
 		var source = sourceType.GetDisplayName();
 
 		_logger.Debug("{Interceptor}: {Namespace}.{Method} {Source} took {TotalMilliseconds} ms.", GetType().Name,
-			invocation.TargetType.FullName, invocation.Method.Name, source, _stopwatch.ElapsedMilliseconds);
+			invocation.TargetType.FullName, invocation.Method.Name, source, _stopwatch.Value.ElapsedMilliseconds);
 	}
 
 	//

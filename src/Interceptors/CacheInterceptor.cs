@@ -22,7 +22,7 @@ public class CacheInterceptor : IInterceptor
     private readonly ICacheKeyService _cacheKeyService;
     private readonly IContextChangeTracker _changeTracker;
     private readonly ILogger _logger;
-    private Stopwatch _stopwatch;
+    private readonly AsyncLocal<Stopwatch> _stopwatch = new();
 
 
     public CacheInterceptor(ICacheDatabase cacheDatabase, ICacheKeyService cacheKeyService,IContextChangeTracker changeTracker, ILogger logger)
@@ -51,8 +51,8 @@ public class CacheInterceptor : IInterceptor
     
         try
         {
-            _stopwatch = new Stopwatch();
-            _stopwatch.Start();
+            _stopwatch.Value = new Stopwatch();
+            _stopwatch.Value.Start();
             
             // Get the cancellation token if it exists
             var cancellationToken = CancellationToken.None;
@@ -485,16 +485,16 @@ public class CacheInterceptor : IInterceptor
     }
     
     /// <summary>
-    /// The stopwatch is a shared field started in Intercept. The logged time covers everything from
-    /// interception to the point of logging.
+    /// The stopwatch is started in Intercept and flows with that call. The logged time covers
+    /// everything from interception to the point of logging.
     /// </summary>
     private void LogTimer(IInvocation invocation, SourceType sourceType = SourceType.Cache)
     {
-        _stopwatch.Stop();
+        _stopwatch.Value!.Stop();
         var displayName = sourceType.GetDisplayName();
         _logger.Debug("CacheInterceptor: {Namespace}.{Method} {Source} took {TotalMilliseconds} ms.",
             invocation.TargetType.FullName, invocation.Method.Name,
-            displayName, _stopwatch.ElapsedMilliseconds);
+            displayName, _stopwatch.Value.ElapsedMilliseconds);
     }
 
     /// <summary>
