@@ -133,8 +133,8 @@ public class RedisDictionary : IDictionary<string, string>, ICacheObject
 
     public bool Remove(KeyValuePair<string, string> item)
     {
-        // Removes by key alone; the item's value is not compared.
-        return Remove(item.Key);
+        // Removes the field only while it holds the item's value.
+        return TryGetValue(item.Key, out var value) && value == item.Value && Remove(item.Key);
     }
 
     public bool TryGetValue(string key, out string value)

@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.CompilerServices;
 using Weltetor.Wildcat.Domain.Abstractions.ConfigurationOptions;
 using Weltetor.Wildcat.Domain.Abstractions.Databases.Redis;
 using Weltetor.Wildcat.Domain.Abstractions.Services;
@@ -20,6 +21,8 @@ namespace Wildcat.Cache.Redis
             _environmentService = environmentService;
         }
 
+        // One call at a time, so that concurrent first calls share one connection.
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public IRedisConnection CreateConnection(RedisConnectionOptions redisConnectionOptions)
         {
             // Later calls return the first connection and ignore their options, so the address,

@@ -176,7 +176,8 @@ namespace Wildcat.Cache.Redis.Models
             await _database.ListTrimAsync(_key, currentLength - length, currentLength);
         }
 
+        // A length of 0 empties the list, as a stop of -1 would keep all of it.
         public async Task TrimEndAsync(long length, CancellationToken cancellationToken = default)
-              => await _database.ListTrimAsync(_key, 0, length - 1);
+              => await (length == 0 ? _database.KeyDeleteAsync(_key) : _database.ListTrimAsync(_key, 0, length - 1));
     }
 }
