@@ -124,13 +124,12 @@ public static class RedisExtensions
 
     public static async Task<int> DeleteByPrefixAsync(this IDatabase db, string prefix, CancellationToken cancellationToken)
     {
-        // The placeholder key keeps DEL valid when KEYS matches nothing, since DEL needs at least
-        // one argument. KEYS runs in one blocking pass over the keyspace; the keys are deleted in
-        // batches, as unpack can pass only a few thousand values at once.
+        // KEYS runs in one blocking pass over the keyspace; the keys are deleted in batches, as
+        // unpack can pass only a few thousand values at once, and none when KEYS matches nothing.
         const string scriptText =
             @"local keys = redis.call('keys', ARGV[1]); local count = 0;
-              for i = 1, math.max(#keys, 1), 5000 do
-                count = count + redis.call('del', 'DEFAULT_DUMMY_KEY', unpack(keys, i, math.min(i + 4999, #keys)));
+              for i = 1, #keys, 5000 do
+                count = count + redis.call('del', unpack(keys, i, math.min(i + 4999, #keys)));
               end;
               return count;";
 
