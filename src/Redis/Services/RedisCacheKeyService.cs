@@ -105,7 +105,7 @@ namespace Wildcat.Cache.Redis.Services
         {
             // The master key is mapped to a GUID stored in the "MasterCacheKeys" hash, so all keys
             // under one master key share a prefix.
-            var hashMap = await _cacheDatabase.HashSetAsync("MasterCacheKeys", null, cancellationToken);
+            var hashMap = await _cacheDatabase.HashSetAsync(Constants.MasterCacheKeysKey, null, cancellationToken);
             var guid = await hashMap.GenerateGuid(masterKey, cancellationToken);
             cacheKey = $"MK:{guid}:{cacheKey}";
             return cacheKey;

@@ -29,7 +29,7 @@ public class AfterSaveMasterCacheEventHandler(
             
             // All master keys share one hash, fetched once before the loop and reused for every
             // change.
-            var masterHashSet = await cacheDatabase.HashSetAsync("MasterCacheKeys", cancellationToken: cancellationToken);
+            var masterHashSet = await cacheDatabase.HashSetAsync(Constants.MasterCacheKeysKey, cancellationToken: cancellationToken);
 
             foreach (var entityChange in affectedEntities
                          .Where(i => i.Type != EntityChangeType.Added))
