@@ -31,7 +31,7 @@ namespace Wildcat.Cache.Redis.Services
         /// </summary>
         public async Task<string> GenerateKeyAsync(string keyTemplate, object[] arguments, Type type, CancellationToken cancellationToken)
         {
-            var key = GenerateKeyAsync(keyTemplate, arguments);
+            var key = GenerateKey(keyTemplate, arguments);
             var attribute = type.GetDatabaseAttributeByType(DatabaseType.Collection);
             if (attribute is not null)
             {
@@ -66,14 +66,14 @@ namespace Wildcat.Cache.Redis.Services
             {
                 // Any remaining arguments travel as one nested array in slot 1, which is then
                 // joined with "-".
-                var key2 = (arguments.Length > 1) ? new object[2] { key, arguments[1..] } : (new object[1] { key });
-                cacheKeys.Add(key, await GenerateKeyAsync(keyTemplate, key2, type, cancellationToken));
+                var keyArguments = arguments.Length > 1 ? new object[] { key, arguments[1..] } : new object[] { key };
+                cacheKeys.Add(key, await GenerateKeyAsync(keyTemplate, keyArguments, type, cancellationToken));
             }
 
             return cacheKeys;
         }
 
-        private string GenerateKeyAsync(string keyTemplate, object[] arguments)
+        private string GenerateKey(string keyTemplate, object[] arguments)
         {
             // The copy keeps the caller's array unchanged while values are replaced.
             arguments = (object[])arguments.Clone();
@@ -83,7 +83,7 @@ namespace Wildcat.Cache.Redis.Services
                 {
                     arguments[i] = "null";
                 }
-                else if (arguments[i]?.GetType() != typeof(string))
+                else if (arguments[i].GetType() != typeof(string))
                 {
                     // Collections other than strings become their elements joined by "-", e.g.
                     // [1,2,3] gives "1-2-3".
@@ -107,8 +107,7 @@ namespace Wildcat.Cache.Redis.Services
             // under one master key share a prefix.
             var hashMap = await _cacheDatabase.HashSetAsync(Constants.MasterCacheKeysKey, null, cancellationToken);
             var guid = await hashMap.GenerateGuid(masterKey, cancellationToken);
-            cacheKey = $"MK:{guid}:{cacheKey}";
-            return cacheKey;
+            return $"MK:{guid}:{cacheKey}";
         }
     }
 }
