@@ -210,8 +210,7 @@ public class CacheInterceptor : IInterceptor
               throw new ArgumentException(nameof(outputItem));
 
         // The time-to-live comes from the Redis database attribute on the cached type.
-        var dbAttr = TypeExtensions.GetDatabaseAttributeByType(cacheAttribute.CachedType,
-            DatabaseType.Redis);
+        var dbAttr = cacheAttribute.CachedType.GetDatabaseAttributeByType(DatabaseType.Redis);
         await _cacheDatabase.SetDtoAsync(key, outputItemDto,
             dbAttr.GetTimeToLive(), true, cancellationToken);
 
@@ -241,8 +240,7 @@ public class CacheInterceptor : IInterceptor
 
         var key = await _cacheKeyService.GenerateKeyAsync(cacheAttribute.Key, invocation.Arguments,
             typeof(TCached), cancellationToken);
-        var dbAttr = TypeExtensions.GetDatabaseAttributeByType(typeof(TCached),
-            DatabaseType.Redis);
+        var dbAttr = typeof(TCached).GetDatabaseAttributeByType(DatabaseType.Redis);
         // The list is opened with its time-to-live up front because the same handle is used both
         // for reading and for refilling on a miss.
         var searchResultList =
@@ -399,7 +397,7 @@ public class CacheInterceptor : IInterceptor
             cachedItem.GetDtoVersion(DatabaseType.Redis), cancellationToken))?.ToList();
 
         // Return from cache if we have a result
-        if (searchResult != null && searchResult.Count() > 0)
+        if (searchResult != null && searchResult.Count > 0)
         {
             if (hashSetCacheAttribute.CachedType == hashSetCacheAttribute.OutputType) // avoid extra object creation
             {
@@ -469,8 +467,7 @@ public class CacheInterceptor : IInterceptor
             methodInfo = invocation.Method;
         }
         // Inherited attributes count, so overriding methods keep their base method's caching.
-        var attributes = Attribute.GetCustomAttribute(methodInfo, typeof(CacheableMethodAttribute), true);
-        return attributes as CacheableMethodAttribute;
+        return Attribute.GetCustomAttribute(methodInfo, typeof(CacheableMethodAttribute), true) as CacheableMethodAttribute;
     }
     
     private HashSetCacheMethodAttribute? GetHashSetCacheMethodAttribute(IInvocation invocation)
@@ -480,8 +477,7 @@ public class CacheInterceptor : IInterceptor
         {
             methodInfo = invocation.Method;
         }
-        var attributes = Attribute.GetCustomAttribute(methodInfo, typeof(HashSetCacheMethodAttribute), true);
-        return attributes as HashSetCacheMethodAttribute;
+        return Attribute.GetCustomAttribute(methodInfo, typeof(HashSetCacheMethodAttribute), true) as HashSetCacheMethodAttribute;
     }
     
     /// <summary>

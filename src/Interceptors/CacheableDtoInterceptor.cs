@@ -113,13 +113,13 @@ public class CacheableDtoInterceptor : BaseInterceptor, IInterceptor
 		}
 
 		// if the output is already a cacheable dto use it directly, otherwise we need to convert dtoable object to TCached (dto)
-		if (outputItem is not ICacheableDto cachedItemCached)
+		if (outputItem is not ICacheableDto itemToCache)
 		{
 			// Otherwise CachedType needs a constructor taking the output item.
-			cachedItemCached = (ICacheableDto)Activator.CreateInstance(cacheAttribute.CachedType, outputItem)!;
+			itemToCache = (ICacheableDto)Activator.CreateInstance(cacheAttribute.CachedType, outputItem)!;
 		}
 
-		await AddToCache(cachedItemCached, cacheKey, cacheAttribute, databaseModelProperties, cancellationToken);
+		await AddToCache(itemToCache, cacheKey, cacheAttribute, databaseModelProperties, cancellationToken);
 
 		LogTimer(invocation, SourceType.Database);
 		return outputItem;

@@ -135,12 +135,9 @@ public class EntityInterceptor : BaseInterceptor, IInterceptor
             return null;
         }
 
-        // 4) Cache the value asynchronous
-        var task = AddToCache((dynamic)outputItem, key, cacheAttribute, databaseModelPropertiesAttribute, cancellationToken);
-
-        // The cache write is awaited, so a failing write surfaces through the error handling
-        // instead of being lost.
-        await task;
+        // 4) Cache the value; the write is awaited, so a failing write surfaces through the error
+        // handling instead of being lost.
+        await AddToCache((dynamic)outputItem, key, cacheAttribute, databaseModelPropertiesAttribute, cancellationToken);
 
         LogTimer(invocation, SourceType.Database);
 

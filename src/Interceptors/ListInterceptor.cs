@@ -52,12 +52,12 @@ public class ListInterceptor : BaseInterceptor, IInterceptor
                 
             // The Redis model attribute supplies the time to live and version used for every read
             // and write below.
-            var databaseModelProperties = cacheAttribute.CachedType.
-                GenericTypeArguments[0].GetDatabaseAttributeByType(DatabaseType.Redis) as DatabaseModelPropertiesAttribute;
+            var databaseModelProperties = cacheAttribute.CachedType
+                .GenericTypeArguments[0].GetDatabaseAttributeByType(DatabaseType.Redis);
             
             if (databaseModelProperties == null)
-                throw new CacheException(string.Format("Cached type {0} must have a {1} with {2} for {3}.", 
-                    cachedItem.GetType().Name, "DatabaseModelPropertiesAttribute", "Redis", "ListInterceptor"));
+                throw new CacheException($"Cached type {cachedItem.GetType().Name} must have a " +
+                    $"{nameof(DatabaseModelPropertiesAttribute)} with {nameof(DatabaseType.Redis)} for {nameof(ListInterceptor)}.");
             
             // Casting to dynamic binds TCached and TOutput at run time to the element types
             // created above, so one generic pipeline serves every attributed method.
@@ -101,7 +101,7 @@ public class ListInterceptor : BaseInterceptor, IInterceptor
             if (outputItem is IEntity)
             {
                 // Each cached record is passed to a constructor of OutputType taking that record.
-                outputItems = cachedItems.Select(ci => (TOutput)(Activator.CreateInstance(typeof(TOutput), ci)))
+                outputItems = cachedItems.Select(ci => (TOutput)Activator.CreateInstance(typeof(TOutput), ci))
                     .ToList();
                 
                 // Entities built from cached records are tracked so that later calls can be
@@ -164,8 +164,7 @@ public class ListInterceptor : BaseInterceptor, IInterceptor
             // on every call.
             if (await cacheList.GetLengthAsync(cancellationToken) != 0)
             {
-                IReadOnlyList<TCached> cachedList = await cacheList.GetAllAsync(cancellationToken);
-                cachedItems = cachedList.ToList();
+                cachedItems = (await cacheList.GetAllAsync(cancellationToken)).ToList();
             }
         }
 
