@@ -48,8 +48,7 @@ public class RedisList : IList<string>, ICacheObject
         set
         {
             _database.ListSetByIndex(_key, index, value);
-            if (
-                _ttl.HasValue)
+            if (_ttl.HasValue)
                 _database.KeyExpire(_key, _ttl);
         }
     }

@@ -38,7 +38,7 @@ public class LockedCache : Dto<LockedCache>, ICacheableDto
     {
         // The key uses only the ID, so two locks with the same ID but different object types map
         // to one cache entry.
-        return $"lock:{id.ToString()}";
+        return $"lock:{id}";
     }
 
     public Version GetDtoVersion()

@@ -13,8 +13,8 @@ namespace Wildcat.Cache.Redis;
 using Weltetor.Wildcat.Domain.Abstractions.Databases.Redis;
 using Weltetor.Wildcat.Domain.Abstractions.Services.Cache;
 using Weltetor.Wildcat.Domain.Abstractions.Services.Cache.CacheDatabase;
-using global::Autofac;
-using global::Autofac.Features.AttributeFilters;
+using Autofac;
+using Autofac.Features.AttributeFilters;
 
 public static class RedisExtensions
 {
@@ -29,7 +29,7 @@ public static class RedisExtensions
         return builder;
     }
 
-    public static async IAsyncEnumerable<string> GetAllKeys(this IDatabase db, string pattern, [System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken cancellationToken = default)
+    public static async IAsyncEnumerable<string> GetAllKeys(this IDatabase db, string pattern, [EnumeratorCancellation] CancellationToken cancellationToken = default)
     {
         long cursor = 0;
         while (true)
@@ -40,8 +40,7 @@ public static class RedisExtensions
                 // SCAN walks the keyspace in batches, up to about 1000 keys per call, so it does
                 // not block the server the way KEYS does. A key may come back more than once
                 // across batches, so callers can see duplicates.
-                var redisResult = await db.ExecuteAsync("SCAN", cursor.ToString(), "MATCH", pattern, "COUNT", "1000");
-                items = (RedisResult[])redisResult;
+                items = (RedisResult[])await db.ExecuteAsync("SCAN", cursor.ToString(), "MATCH", pattern, "COUNT", "1000");
             }
             catch (Exception e)
             {

@@ -27,12 +27,12 @@ namespace Wildcat.Cache.Redis.Models
 
             if (obj is string str)
             {
-                return str ?? string.Empty;
+                return str;
             }
 
-            if (obj is DateTime)
+            if (obj is DateTime dateTime)
             {
-                return ((DateTime)obj).ToString("o");
+                return dateTime.ToString("o");
             }
             if (obj is IDto)
             {

@@ -56,7 +56,7 @@ public class AfterSaveEntityCacheEventHandler(
              
             // Different changes can yield the same key, so the per-entity sets are merged again to
             // delete each key once.
-            var cacheKeyList = new HashSet<string>(keys.SelectMany(keys => keys));
+            var cacheKeyList = new HashSet<string>(keys.SelectMany(entityKeys => entityKeys));
             
             // An empty set skips the delete call entirely.
             if (cacheKeyList.Count > 0)
