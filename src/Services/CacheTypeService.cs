@@ -20,12 +20,12 @@ public class CacheTypeService : ICacheTypeService
         _cacheKeyAttachedEntityTypes = GetPairs<AttachedCacheKeyEntityAttribute>(types, a => a.AttachedEntities);
     }
 
-    public (Type cacheKeyType, Type cachedEntityType)[] GetAttachedEntityTypes()
+    public (Type cachedEntityType, Type cacheKeyType)[] GetAttachedEntityTypes()
     {
         return _attachedEntityTypes;
     }
 
-    public (Type cacheKeyType, Type cachedEntityType)[] GetCacheKeyAttachedEntityTypes()
+    public (Type cachedEntityType, Type cacheKeyType)[] GetCacheKeyAttachedEntityTypes()
     {
         return _cacheKeyAttachedEntityTypes;
     }

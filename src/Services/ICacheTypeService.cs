@@ -4,6 +4,6 @@ namespace Wildcat.Cache.Services;
 /// Each pair links a key type to an entity type.
 /// </summary>
 public interface ICacheTypeService {
-    (Type cacheKeyType, Type cachedEntityType)[] GetAttachedEntityTypes();
-    (Type cacheKeyType, Type cachedEntityType)[] GetCacheKeyAttachedEntityTypes();
+    (Type cachedEntityType, Type cacheKeyType)[] GetAttachedEntityTypes();
+    (Type cachedEntityType, Type cacheKeyType)[] GetCacheKeyAttachedEntityTypes();
 }
