@@ -41,8 +41,8 @@ public class VersionableDtoInterceptor : BaseInterceptor, IInterceptor
                 if (!cacheAttribute.CachedType.GetInterfaces().Contains(typeof(IVersionableDto)))
                 {
                     throw new CacheException(
-                        $"Cached type {cacheAttribute.CachedType.Name} must implement {
-                            nameof(IVersionableDto)} for {nameof(VersionableDtoInterceptor)}.");
+                        $"Cached type {cacheAttribute.CachedType.Name} must implement " +
+                        $"{nameof(IVersionableDto)} for {nameof(VersionableDtoInterceptor)}.");
                 }
 
                 // OutputType needs a parameterless constructor (non-public allowed); the instance
@@ -59,7 +59,7 @@ public class VersionableDtoInterceptor : BaseInterceptor, IInterceptor
         CacheMethodAttribute cacheAttribute,
         CancellationToken cancellationToken) where TOutput : class
     {
-        Type? requestedType = cacheAttribute.OutputType;
+        var requestedType = cacheAttribute.OutputType;
         // Proceed info is captured before the first await, so the real call can still be made
         // after the method has resumed.
         IInvocationProceedInfo invocationInfo = invocation.CaptureProceedInfo();
