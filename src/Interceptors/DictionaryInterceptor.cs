@@ -98,7 +98,7 @@ public class DictionaryInterceptor(
         Dictionary<TKey, string> cacheKeys = await _cacheKeyService
             .GenerateKeysAsync<TKey>(cacheAttribute.Key, invocation.Arguments, typeof(TCached), cancellationToken);
 
-        // We then try to access it from cache. If keyItems.length == outputDto.count, that means we have a full hit
+        // We then try to access it from cache. If every id has a cached item, that means we have a full hit
         Dictionary<TKey, TCached> cachedItems = await GetFromCache<TKey, TCached>(cacheKeys, cacheAttribute, databaseModelProperties, cancellationToken);
 
         Dictionary<TKey, TValue> outputItems;
